@@ -1,0 +1,11 @@
+using DesktopConnect.API.Exceptions;
+using System.Net.Http;
+
+namespace DesktopConnect.API
+{
+    class Search
+    {
+        public Search()
+        { }
+    }
+}

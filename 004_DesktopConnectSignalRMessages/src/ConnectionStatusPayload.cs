@@ -1,0 +1,7 @@
+namespace DesktopConnect.SignalR.Messages
+{
+    public class ConnectionStatusPayload
+    {
+        public bool IsConnected { get; set; }
+    }
+}
