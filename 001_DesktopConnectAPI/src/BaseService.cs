@@ -87,7 +87,7 @@ namespace DesktopConnect.API
             return returnResult;
         }
 
-        public string Send(HttpMethod method, string url, HttpContent content)
+        public string Send(HttpMethod method, string url, HttpContent content = null)
         {
             log.DebugFormat("Sending data to API. Url: {0}", url);
             using (var client = new HttpClient())
@@ -183,7 +183,7 @@ namespace DesktopConnect.API
                             else
                             {
                                 log.Debug("Got new token, retrying send");
-                                await UploadAsync(url, multiForm, progress, cancellationToken);
+                                return await UploadAsync(url, multiForm, progress, cancellationToken);
                             }
                         }
                         else

@@ -15,7 +15,7 @@ namespace DesktopConnect.API.Helpers
         /// An instance method wins over an extension, so a call with no progress argument binds to
         /// Stream's own CopyToAsync rather than this one.
         /// </summary>
-        public static async Task CopyToAsync(this Stream source, Stream destination, int bufferSize, IProgress<long> progress = null, CancellationToken cancellationToken = default(CancellationToken))
+        public static async System.Threading.Tasks.Task CopyToAsync(this Stream source, Stream destination, int bufferSize, IProgress<long> progress = null, CancellationToken cancellationToken = default(CancellationToken))
         {
             if (source == null)
                 throw new ArgumentNullException("source");
