@@ -14,6 +14,13 @@ namespace DesktopConnect.SignalR.Client
         {
             reconnectTimer = new Timer(Reconnect);
             reconnectTimer.Change(-1, -1);
+            OnInvalidToken += delegate
+            {
+                if (InvalidTokenEvent != null)
+                {
+                    InvalidTokenEvent(this, null);
+                }
+            };
         }
 
         public void Reconnect(Object stateInfo)
@@ -29,6 +36,10 @@ namespace DesktopConnect.SignalR.Client
         protected override void OnConnectionClosed()
         {
             reconnectTimer.Change(10000, -1);
+            if (ConnectionClosed != null)
+            {
+                ConnectionClosed(this, null);
+            }
         }
 
         protected override void OnConnectionReconnected()
@@ -38,7 +49,10 @@ namespace DesktopConnect.SignalR.Client
 
         protected override void OnConnectionEstablished()
         {
-
+            if (ConnectionEstablished != null)
+            {
+                ConnectionEstablished(this, null);
+            }
         }
 
         protected override void OnConnectionEstablishing()
