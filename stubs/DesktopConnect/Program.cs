@@ -10,7 +10,7 @@ namespace DesktopConnect
     {
         static void Main(string[] args)
         {
-            Console.WriteLine("DesktopConnect started from " + AppDomain.CurrentDomain.BaseDirectory);
+            Console.WriteLine("DesktopConnect started from " + Environment.CurrentDirectory);
         }
     }
 }
