@@ -19,6 +19,7 @@ namespace DesktopConnect.StubServer
     public static class Api
     {
         delegate Task Handler(IOwinContext context, Match match, UserData user);
+        delegate Task FormHandler(IOwinContext context, Match match, IFormCollection form);
 
         class Route
         {
@@ -35,6 +36,21 @@ namespace DesktopConnect.StubServer
             routes.Add(new Route { Method = method, Path = new Regex("^" + path + "$"), Bearer = bearer, Handler = handler });
         }
 
+        /// <summary>An auth call: a form whose client_id and client_secret must be the client's.</summary>
+        static void Add(string path, FormHandler handler)
+        {
+            Add("POST", path, false, async (context, match, none) =>
+            {
+                var form = await context.Request.ReadFormAsync();
+                if (!Store.IsClient(form["client_id"], form["client_secret"]))
+                {
+                    await Error(context, 100, "Unknown client", 401);
+                    return;
+                }
+                await handler(context, match, form);
+            });
+        }
+
         static Store Store
         {
             get { return Store.Instance; }
@@ -42,12 +58,12 @@ namespace DesktopConnect.StubServer
 
         static Api()
         {
-            Add("POST", @"/auth/(?:(\d+)/)?passwd", false, Passwd);
-            Add("POST", @"/auth/code", false, Code);
-            Add("POST", @"/auth/refresh", false, Refresh);
-            Add("POST", @"/auth/sso/accounts", false, Accounts);
-            Add("POST", @"/auth/valid", false, Valid);
-            Add("POST", @"/auth/(?:(\d+)/)?passwd/reset", false, PasswordReset);
+            Add(@"/auth/(?:(\d+)/)?passwd", Passwd);
+            Add(@"/auth/code", Code);
+            Add(@"/auth/refresh", Refresh);
+            Add(@"/auth/sso/accounts", Accounts);
+            Add(@"/auth/valid", Valid);
+            Add(@"/auth/(?:(\d+)/)?passwd/reset", PasswordReset);
             Add("GET", @"/auth/sso/redirect/2/idp", false, Redirect);
             Add("GET", @"/user", true, (c, m, u) => Json(c, UserJson(u)));
             Add("GET", @"/user/account/details", true, AccountDetails);
@@ -95,102 +111,49 @@ namespace DesktopConnect.StubServer
 
         #region Auth
 
-        static async Task<IFormCollection> ClientForm(IOwinContext context)
+        static UserData Named(Match match, IFormCollection form)
         {
-            var form = await context.Request.ReadFormAsync();
-            if (!Store.IsClient(form["client_id"], form["client_secret"]))
-            {
-                await Error(context, 100, "Unknown client", 401);
-                return null;
-            }
-            return form;
-        }
-
-        static async Task Passwd(IOwinContext context, Match match, UserData none)
-        {
-            var form = await ClientForm(context);
-            if (form == null)
-            {
-                return;
-            }
             var accountId = match.Groups[1].Success ? long.Parse(match.Groups[1].Value) : (long?)null;
-            var user = Store.Data.users.FirstOrDefault(u => u.username == form["username"] && (accountId == null || u.accountId == accountId));
-            if (user == null || user.password != form["password"])
-            {
-                await Error(context, 107, "Invalid username or password", 401);
-                return;
-            }
-            await Json(context, Store.Issue(user));
+            return Store.Data.users.FirstOrDefault(u => u.username == form["username"] && (accountId == null || u.accountId == accountId));
         }
 
-        static async Task Code(IOwinContext context, Match match, UserData none)
+        /// <summary>Answers new tokens for the user, or the error when there is none.</summary>
+        static Task Tokens(IOwinContext context, UserData user, int errCode, string errMsg)
         {
-            var form = await ClientForm(context);
-            if (form == null)
-            {
-                return;
-            }
-            var user = Store.TakeCode(form["code"]);
-            if (user == null)
-            {
-                await Error(context, 111, "Invalid or used code", 401);
-                return;
-            }
-            await Json(context, Store.Issue(user));
+            return user == null ? Error(context, errCode, errMsg, 401) : Json(context, Store.Issue(user));
         }
 
-        static async Task Refresh(IOwinContext context, Match match, UserData none)
+        static Task Passwd(IOwinContext context, Match match, IFormCollection form)
         {
-            var form = await ClientForm(context);
-            if (form == null)
-            {
-                return;
-            }
-            var user = Store.TakeRefreshToken(form["refresh_token"]);
-            if (user == null)
-            {
-                await Error(context, 110, "Invalid refresh token", 401);
-                return;
-            }
-            await Json(context, Store.Issue(user));
+            var user = Named(match, form);
+            return Tokens(context, user != null && user.password == form["password"] ? user : null, 107, "Invalid username or password");
         }
 
-        static async Task Accounts(IOwinContext context, Match match, UserData none)
+        static Task Code(IOwinContext context, Match match, IFormCollection form)
         {
-            var form = await ClientForm(context);
-            if (form == null)
-            {
-                return;
-            }
+            return Tokens(context, Store.TakeCode(form["code"]), 111, "Invalid or used code");
+        }
+
+        static Task Refresh(IOwinContext context, Match match, IFormCollection form)
+        {
+            return Tokens(context, Store.TakeRefreshToken(form["refresh_token"]), 110, "Invalid refresh token");
+        }
+
+        static Task Accounts(IOwinContext context, Match match, IFormCollection form)
+        {
             var ids = Store.Data.users.Where(u => u.username == form["username"]).Select(u => u.accountId).ToList();
-            await Json(context, Store.Data.accounts.Where(a => ids.Contains(a.id)));
+            return Json(context, Store.Data.accounts.Where(a => ids.Contains(a.id)));
         }
 
-        static async Task Valid(IOwinContext context, Match match, UserData none)
+        static Task Valid(IOwinContext context, Match match, IFormCollection form)
         {
-            var form = await ClientForm(context);
-            if (form == null)
-            {
-                return;
-            }
-            await Json(context, new { valid = Store.UserForToken(form["oauth_token"]) != null });
+            return Json(context, new { valid = Store.UserForToken(form["oauth_token"]) != null });
         }
 
-        static async Task PasswordReset(IOwinContext context, Match match, UserData none)
+        static Task PasswordReset(IOwinContext context, Match match, IFormCollection form)
         {
-            var form = await ClientForm(context);
-            if (form == null)
-            {
-                return;
-            }
-            var accountId = match.Groups[1].Success ? long.Parse(match.Groups[1].Value) : (long?)null;
-            var user = Store.Data.users.FirstOrDefault(u => u.username == form["username"] && (accountId == null || u.accountId == accountId));
-            if (user == null)
-            {
-                await Error(context, 113, "Unknown user", 404);
-                return;
-            }
-            await Json(context, new { errCode = 0, errMsg = "A password reset link was sent to " + user.email });
+            var user = Named(match, form);
+            return user == null ? Error(context, 113, "Unknown user", 404) : Json(context, new { errCode = 0, errMsg = "A password reset link was sent to " + user.email });
         }
 
         /// <summary>Stand-in for the identity provider's sign-in page: hands out a one-time code.</summary>

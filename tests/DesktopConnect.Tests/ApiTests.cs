@@ -102,9 +102,9 @@ namespace DesktopConnect.Tests
             Assert.Equal(10, new User(account).Get().id);
             Assert.NotEqual("refused", account.Token);
 
-            account.Token = "refused";
             var file = new API.File(account);
             var version = file.Get(100).version;
+            account.Token = "refused";
             var uploaded = file.UploadAsync(100, "Budget.txt", Encoding.UTF8.GetBytes("Budget 2027: retried.")).Result;
             Assert.Equal(version + 1, uploaded.version);
             Assert.Equal("Budget 2027: retried.", Encoding.UTF8.GetString(file.Download(100)));
