@@ -68,7 +68,7 @@ namespace DesktopConnect.API
                     {
                         if (authResponse.expiresIn > 0)
                         {
-                            account.ExpirationDate = DateTime.Now.AddSeconds(authResponse.expiresIn);
+                            account.ExpirationDate = DateTime.UtcNow.AddSeconds(authResponse.expiresIn);
                             account.Token = authResponse.access_token;
                             account.RefreshToken = authResponse.refresh_token;
                             returnResult = true;
@@ -121,7 +121,7 @@ namespace DesktopConnect.API
                         var authResponse = JsonConvert.DeserializeObject<AuthResponse>(content);
                         if (!string.IsNullOrEmpty(authResponse.access_token))
                         {
-                            account.ExpirationDate = DateTime.Now.AddSeconds(authResponse.expiresIn);
+                            account.ExpirationDate = DateTime.UtcNow.AddSeconds(authResponse.expiresIn);
                             account.Token = authResponse.access_token;
                             account.RefreshToken = authResponse.refresh_token;
                             returnResult = true;
@@ -277,7 +277,7 @@ namespace DesktopConnect.API
                     {
                         if (authResponse.expiresIn > 0)
                         {
-                            account.ExpirationDate = DateTime.Now.AddSeconds(authResponse.expiresIn);
+                            account.ExpirationDate = DateTime.UtcNow.AddSeconds(authResponse.expiresIn);
                             account.Token = authResponse.access_token;
                             account.RefreshToken = authResponse.refresh_token;
                             returnResult = true;

@@ -40,7 +40,9 @@ namespace DesktopConnect.Tests
             var account = SignIn("alice", "alice-pass");
             Assert.False(string.IsNullOrEmpty(account.Token));
             Assert.False(string.IsNullOrEmpty(account.RefreshToken));
-            Assert.True(account.ExpirationDate > DateTime.Now);
+            // ValidateToken compares the expiry with UtcNow, in whatever time zone the app runs.
+            Assert.Equal(DateTimeKind.Utc, account.ExpirationDate.Value.Kind);
+            Assert.True(account.ExpirationDate > DateTime.UtcNow.AddMinutes(30));
             Assert.Equal(10, new User(account).Get().id);
 
             var contoso = SignIn("alice", "alice-contoso", 2);
