@@ -1,6 +1,5 @@
 /*
- * Raised when signing in or refreshing a token fails; carries the service's error code and the
- * account it was raised for.
+ * Raised when signing in or refreshing a token fails; carries the service's error code.
  */
 using DesktopConnect.API.Model;
 using System;
@@ -20,11 +19,8 @@ namespace DesktopConnect.API.Exceptions
         public AuthenticationException(string message, int errorCode, AccountAuth account) : base(message)
         {
             ErrorCode = errorCode;
-            Account = account;
         }
 
         public int ErrorCode { get; private set; }
-
-        public AccountAuth Account { get; private set; }
     }
 }
