@@ -176,7 +176,7 @@ namespace DesktopConnect.StubServer
 
         static Task AccountDetails(IOwinContext context, Match match, UserData user)
         {
-            var account = Store.Data.accounts.First(a => a.id == user.accountId);
+            var account = Store.AccountOf(user);
             return Json(context, new { id = account.id, accountName = account.name, defaultURL = account.companyURL, customURL = account.companyURL, accountLogo = account.companyLogo, sso = account.sso, whitelabeled = false });
         }
 
@@ -204,7 +204,7 @@ namespace DesktopConnect.StubServer
                 file.bytes = bytes;
                 file.version++;
                 file.updatedBy = user.id;
-                file.updateDate = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+                file.updateDate = Store.Timestamp();
                 others = Store.Data.users.Where(u => u.accountId == file.accountId && u.id != user.id).ToList();
             }
             foreach (var other in others)
@@ -259,7 +259,7 @@ namespace DesktopConnect.StubServer
 
         static object UserJson(UserData user)
         {
-            var account = Store.Data.accounts.First(a => a.id == user.accountId);
+            var account = Store.AccountOf(user);
             return new
             {
                 id = user.id,

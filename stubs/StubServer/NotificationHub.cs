@@ -4,6 +4,7 @@
  */
 using DesktopConnect.SignalR.Messages;
 using Microsoft.AspNet.SignalR;
+using Microsoft.AspNet.SignalR.Hubs;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -12,9 +13,19 @@ namespace DesktopConnect.StubServer
 {
     public class NotificationHub : Hub
     {
+        static IHubConnectionContext<dynamic> Connections
+        {
+            get { return GlobalHost.ConnectionManager.GetHubContext<NotificationHub>().Clients; }
+        }
+
+        static string Group(long userId)
+        {
+            return "user" + userId;
+        }
+
         public static dynamic ToUser(long userId)
         {
-            return GlobalHost.ConnectionManager.GetHubContext<NotificationHub>().Clients.Group("user" + userId);
+            return Connections.Group(Group(userId));
         }
 
         public async Task ConnectUser(long userId, string username, string token, bool reconnect)
@@ -25,14 +36,13 @@ namespace DesktopConnect.StubServer
                 Console.WriteLine("connectUser refused for user {0}", userId);
                 throw new HubException("Token invalid");
             }
-            await Groups.Add(Context.ConnectionId, "user" + userId);
+            await Groups.Add(Context.ConnectionId, Group(userId));
             Console.WriteLine("connectUser {0} ({1})", userId, username);
 
             // The client subscribes only after connectUser returns, so the unread ones follow shortly.
             var connectionId = Context.ConnectionId;
             var unread = Store.Instance.NotificationsOf(userId).Where(n => !n.read).Select(Api.Payload).ToList();
-            var later = Task.Delay(1000).ContinueWith(t =>
-                GlobalHost.ConnectionManager.GetHubContext<NotificationHub>().Clients.Client(connectionId).notificationsReceived(unread));
+            var later = Task.Delay(1000).ContinueWith(t => Connections.Client(connectionId).notificationsReceived(unread));
         }
 
         public void DocumentDownloadComplete(DocumentDownloadPayload payload, long userId)

@@ -101,6 +101,16 @@ namespace DesktopConnect.StubServer
             return Data.users.FirstOrDefault(u => u.id == id);
         }
 
+        public AccountData AccountOf(UserData user)
+        {
+            return Data.accounts.First(a => a.id == user.accountId);
+        }
+
+        public static string Timestamp()
+        {
+            return DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        }
+
         public object Issue(UserData user)
         {
             lock (Sync)
@@ -174,7 +184,7 @@ namespace DesktopConnect.StubServer
                     message = message,
                     targetId = targetId,
                     targetType = targetType,
-                    sentDate = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ")
+                    sentDate = Timestamp()
                 };
                 Data.notifications.Add(notification);
                 return notification;
