@@ -15,7 +15,7 @@ namespace DesktopConnect.API
     {
         private static readonly ILog log = LogManager.GetLogger
                         (typeof(BaseService));
-        protected static AccountAuth account;
+        protected AccountAuth account;
 
         public const string AUTHORIZATIONHEADER = "Authorization";
         public const string AUTHORIZATIONHEADERFORMAT = "Bearer ";
@@ -98,7 +98,8 @@ namespace DesktopConnect.API
                 request.Headers.Add(AUTHORIZATIONHEADER, AUTHORIZATIONHEADERFORMAT + account.Token);
                 if (content != null)
                 {
-                    request.Content = content;
+                    // HttpClient disposes the content it sends; the wrapper keeps it whole for a retry.
+                    request.Content = new ProgressableStreamContent(content, 4096, delegate { });
                 }
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
@@ -134,6 +135,10 @@ namespace DesktopConnect.API
                 catch (JsonSerializationException jsonex)
                 {
                     return responseContent;
+                }
+                catch (AuthenticationException)
+                {
+                    throw;
                 }
                 catch (Exception ex)
                 {
@@ -196,6 +201,10 @@ namespace DesktopConnect.API
                     {
                         return responseContent;
                     }
+                    catch (AuthenticationException)
+                    {
+                        throw;
+                    }
                     catch (Exception ex)
                     {
                         log.Error(ex);
@@ -236,7 +245,7 @@ namespace DesktopConnect.API
                 request.Headers.Add(AUTHORIZATIONHEADER, AUTHORIZATIONHEADERFORMAT + account.Token);
 
                 // Get the http headers first to examine the content length
-                using (var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
+                using (var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
                 {
                     var contentLength = response.Content.Headers.ContentLength;
                     var started = DateTime.Now;
@@ -247,7 +256,7 @@ namespace DesktopConnect.API
                         // passed or when the content length is unkown
                         if (progress == null || !contentLength.HasValue)
                         {
-                            await download.CopyToAsync(destination);
+                            await download.CopyToAsync(destination, 81920, cancellationToken);
                             return;
                         }
 
@@ -271,8 +280,9 @@ namespace DesktopConnect.API
                 return;
             }
             var timeSoFar = DateTime.Now - started;
-            var estimate = TimeSpan.FromSeconds((totalBytes - bytesSoFar) / (bytesSoFar / timeSoFar.TotalSeconds));
-            progress.Report(new TransferProgress() { Percentage = (float)bytesSoFar / (float)totalBytes, TotalBytes = totalBytes, EstimatedTimeRemaining = estimate });
+            // Nothing sent yet gives no rate to estimate from; an empty transfer is done at once.
+            var estimate = bytesSoFar > 0 ? TimeSpan.FromSeconds((totalBytes - bytesSoFar) / (bytesSoFar / timeSoFar.TotalSeconds)) : TimeSpan.Zero;
+            progress.Report(new TransferProgress() { Percentage = totalBytes > 0 ? (float)bytesSoFar / (float)totalBytes : 1, TotalBytes = totalBytes, EstimatedTimeRemaining = estimate });
         }
     }
 }

@@ -96,6 +96,8 @@ namespace DesktopConnect.API
             catch (Exception ex)
             {
                 log.Error(ex);
+                // No result tells the caller of a failed or cancelled download, so it goes on to them.
+                throw;
             }
         }
 

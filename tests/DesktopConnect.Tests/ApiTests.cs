@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace DesktopConnect.Tests
@@ -110,6 +111,30 @@ namespace DesktopConnect.Tests
             var uploaded = file.UploadAsync(100, "Budget.txt", Encoding.UTF8.GetBytes("Budget 2027: retried.")).Result;
             Assert.Equal(version + 1, uploaded.version);
             Assert.Equal("Budget 2027: retried.", Encoding.UTF8.GetString(file.Download(100)));
+
+            account.Token = "refused";
+            Assert.Equal(version + 2, file.Upload(100, "Budget.txt", Encoding.UTF8.GetBytes("Budget 2027: sent again.")).version);
+            Assert.Equal("Budget 2027: sent again.", Encoding.UTF8.GetString(file.Download(100)));
+        }
+
+        [Fact]
+        public void RefusedTokenThatCannotBeRefreshedThrows()
+        {
+            var account = SignIn("alice", "alice-pass");
+            account.Token = "refused";
+            account.RefreshToken = "spent";
+            Assert.Throws<AuthenticationException>(() => new User(account).Get());
+            account.ExpirationDate = DateTime.UtcNow.AddHours(1); // the refused call marked it expired
+            Assert.Throws<AuthenticationException>(() => new API.File(account).UploadAsync(100, "Budget.txt", new byte[] { 1 }).GetAwaiter().GetResult());
+        }
+
+        [Fact]
+        public void EachServiceKeepsItsOwnAccount()
+        {
+            var alice = new User(SignIn("alice", "alice-pass"));
+            var carol = new User(SignIn("carol", "carol-pass"));
+            Assert.Equal(10, alice.Get().id);
+            Assert.Equal(21, carol.Get().id);
         }
 
         [Fact]
@@ -175,6 +200,15 @@ namespace DesktopConnect.Tests
             Assert.Equal(bytes, destination.ToArray());
             Assert.Equal(1f, progress.Reports.Max(p => p.Percentage));
             Assert.All(progress.Reports, p => Assert.Equal(bytes.Length, p.TotalBytes));
+
+            Assert.ThrowsAny<OperationCanceledException>(() => file.DownloadAsync(200, new MemoryStream(), new Recorder(), new CancellationToken(true)).GetAwaiter().GetResult());
+
+            // An empty file is done at once.
+            file.Upload(200, "Roadmap.txt", new byte[0]);
+            progress = new Recorder();
+            file.DownloadAsync(200, new MemoryStream(), progress).Wait();
+            Assert.Equal(1f, progress.Reports.Single().Percentage);
+            file.Upload(200, "Roadmap.txt", bytes);
         }
 
         [Fact]
