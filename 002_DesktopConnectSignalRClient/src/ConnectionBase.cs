@@ -109,6 +109,7 @@ namespace DesktopConnect.SignalR.Client
             if (_hubConnection == null || _hubConnection.State == ConnectionState.Disconnected)
             {
                 Stop();
+                ShouldReconnect = true; // Stop turned it off
 
                 _hubConnection = new HubConnection(HubConfig.NotificationEndpoint);
                 _hubConnection.Credentials = CredentialCache.DefaultNetworkCredentials;
@@ -276,6 +277,7 @@ namespace DesktopConnect.SignalR.Client
         public void Stop()
         {
             log.Debug("public void Stop()");
+            ShouldReconnect = false;
             if (_hubConnection != null)
             {
                 _hubConnection.Stop();

@@ -113,6 +113,11 @@ namespace DesktopConnect.Tests
             connection.Disconnect();
             Assert.True(WaitFor(() => stub.Printed("disconnect ") == disconnects + 1));
             Assert.False(connection.Connected);
+
+            // The reconnect timer's call, 10 s after the close, leaves a disconnected hub alone.
+            var connected = stub.Printed("connectUser 10 (alice)");
+            connection.Reconnect(null);
+            Assert.False(WaitFor(() => stub.Printed("connectUser 10 (alice)") > connected, 3));
         }
 
         [Fact]
@@ -125,6 +130,7 @@ namespace DesktopConnect.Tests
             var connected = stub.Printed("connectUser 10 (alice)");
 
             connection.Stop();
+            connection.ShouldReconnect = true; // closed, as by a dropped network, while the app still wants the hub
             Assert.True(WaitFor(() => closed));
             Assert.False(connection.Connected);
             Assert.True(WaitFor(() => reconnect && connection.Connected && stub.Printed("connectUser 10 (alice)") == connected + 1, 30));
