@@ -23,7 +23,10 @@ namespace DesktopConnect.Updater
             System.Threading.Thread.Sleep(3000);
 
             //UnZIP the Update files
-            UnzipFiles(updaterArgs);
+            if (!UnzipFiles(updaterArgs))
+            {
+                return;
+            }
 
             //Open DesktopConnect.exe
             Process.Start(Directory.GetCurrentDirectory() + "\\DesktopConnect.exe");
@@ -51,28 +54,33 @@ namespace DesktopConnect.Updater
         }
 
 
-        static void UnzipFiles(UpdaterArgs updaterArgs)
+        static bool UnzipFiles(UpdaterArgs updaterArgs)
         {
             switch (Path.GetExtension(updaterArgs.SavePath).ToLower())
             {
                 case ".zip":
-                    IonicUnzipFiles(updaterArgs);
-                    break;
+                    return IonicUnzipFiles(updaterArgs);
                 case ".exe":
                     break;
             }
+            return true;
         }
 
-        private static void IonicUnzipFiles(UpdaterArgs updaterArgs)
+        private static bool IonicUnzipFiles(UpdaterArgs updaterArgs)
         {
             using (ZipFile zip = ZipFile.Read(updaterArgs.SavePath))
             {
                 try
                 {
                     // Existing files are deleted before each entry is extracted
-                    // to the current working directory.
+                    // to the current working directory. An entry whose path
+                    // leads out of that directory is skipped.
                     foreach (ZipEntry e in zip)
                     {
+                        if (!Path.GetFullPath(e.FileName.Replace('\\', '/')).StartsWith(Path.GetFullPath(".") + Path.DirectorySeparatorChar))
+                        {
+                            continue;
+                        }
                         if (File.Exists(e.FileName))
                         {
                             File.Delete(e.FileName);
@@ -83,8 +91,10 @@ namespace DesktopConnect.Updater
                 catch (Exception ex1)
                 {
                     Console.WriteLine("Error " + ex1.Message);
+                    return false;
                 }
             }
+            return true;
         }
     }
 

@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text;
+using Ionic.Zip;
 using Xunit;
 
 namespace DesktopConnect.Tests
@@ -40,6 +43,7 @@ namespace DesktopConnect.Tests
         public void Dispose()
         {
             Directory.Delete(folder, true);
+            System.IO.File.Delete(folder + ".zip");
         }
 
         [Fact]
@@ -60,6 +64,27 @@ namespace DesktopConnect.Tests
             Assert.Contains("404", output);
             Assert.DoesNotContain("DesktopConnect started", output);
             Assert.Equal("old build", System.IO.File.ReadAllText(Path.Combine(folder, "DesktopConnect.exe")));
+        }
+
+        [Fact]
+        public void UpdaterDoesNotStartTheAppWhenAnEntryFailsToExtract()
+        {
+            // The stand-in app, then an entry whose stored bytes no longer match their checksum.
+            var zip = new MemoryStream();
+            using (var update = new ZipFile())
+            {
+                update.CompressionLevel = Ionic.Zlib.CompressionLevel.None;
+                update.AddFile(Path.Combine(StubFixture.BuildDirectory(Path.Combine("stubs", "DesktopConnect")), "DesktopConnect.exe"), "");
+                update.AddEntry("notes.txt", "update notes");
+                update.Save(zip);
+            }
+            var bytes = zip.ToArray();
+            bytes[Enumerable.Range(0, bytes.Length).First(i => Encoding.ASCII.GetString(bytes, i, 12) == "update notes")] ^= 1;
+            System.IO.File.WriteAllBytes(folder + ".zip", bytes);
+
+            var output = RunUpdater(new Uri(folder + ".zip").AbsoluteUri);
+            Assert.Contains("Error", output);
+            Assert.DoesNotContain("DesktopConnect started", output);
         }
     }
 }
