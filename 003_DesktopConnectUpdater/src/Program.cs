@@ -77,7 +77,7 @@ namespace DesktopConnect.Updater
                     // leads out of that directory is skipped.
                     foreach (ZipEntry e in zip)
                     {
-                        if (!Path.GetFullPath(e.FileName.Replace('\\', '/')).StartsWith(Path.GetFullPath(".") + Path.DirectorySeparatorChar))
+                        if (!Path.GetFullPath(e.FileName.Replace('\\', '/')).StartsWith(updaterArgs.TargetDirectory + Path.DirectorySeparatorChar))
                         {
                             continue;
                         }
