@@ -13,7 +13,7 @@ namespace DesktopConnect.SignalR.Client
         public Connection()
         {
             reconnectTimer = new Timer(Reconnect);
-            reconnectTimer.Change(-1, -1);
+            reconnectTimer.Change(Timeout.Infinite, Timeout.Infinite);
             OnInvalidToken += delegate
             {
                 if (InvalidTokenEvent != null)
@@ -35,7 +35,7 @@ namespace DesktopConnect.SignalR.Client
 
         protected override void OnConnectionClosed()
         {
-            reconnectTimer.Change(10000, -1);
+            reconnectTimer.Change(10000, Timeout.Infinite);
             if (ConnectionClosed != null)
             {
                 ConnectionClosed(this, null);
