@@ -148,7 +148,7 @@ namespace DesktopConnect.API
 
             try
             {
-                var AuthRequest = new AuthRequest()
+                var authRequest = new AuthRequest()
                 {
                     client_id = ClientId,
                     client_secret = ClientSecret,
@@ -159,7 +159,7 @@ namespace DesktopConnect.API
                 using (var client = new HttpClient())
                 {
                     var request = new HttpRequestMessage(HttpMethod.Post, url);
-                    request.Content = new FormUrlEncodedContent(ObjectToDictionaryHelper.ToDictionary<string>(AuthRequest));
+                    request.Content = new FormUrlEncodedContent(ObjectToDictionaryHelper.ToDictionary<string>(authRequest));
 
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
@@ -181,7 +181,7 @@ namespace DesktopConnect.API
 
             try
             {
-                var AuthRequest = new AuthValidRequest
+                var validRequest = new AuthValidRequest
                 {
                     client_id = clientid,
                     client_secret = secret,
@@ -192,7 +192,7 @@ namespace DesktopConnect.API
                 using (var client = new HttpClient())
                 {
                     var request = new HttpRequestMessage(HttpMethod.Post, url);
-                    request.Content = new FormUrlEncodedContent(ObjectToDictionaryHelper.ToDictionary<string>(AuthRequest));
+                    request.Content = new FormUrlEncodedContent(ObjectToDictionaryHelper.ToDictionary<string>(validRequest));
 
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
