@@ -22,8 +22,7 @@ namespace DesktopConnect.API
         {
             get
             {
-                var authBaseUrl = BaseAddress + "/auth/";
-                return authBaseUrl;
+                return BaseAddress + "/auth/";
             }
         }
 

@@ -29,8 +29,7 @@ namespace DesktopConnect.API
         {
             get
             {
-                var baseUrl = ConfigurationManager.AppSettings["ApiEndpoint"];
-                return baseUrl;
+                return ConfigurationManager.AppSettings["ApiEndpoint"];
             }
         }
 
@@ -52,7 +51,6 @@ namespace DesktopConnect.API
 
         public bool ValidateToken(string password = "", string code = "", Guid? deviceid = null, string devicedescription = "")
         {
-            var returnResult = true;
             if (account == null)
             {
                 log.Error("Account is null");
@@ -84,7 +82,7 @@ namespace DesktopConnect.API
             {
                 log.DebugFormat("Token still valid. Token expires {0}", account.ExpirationDate);
             }
-            return returnResult;
+            return true;
         }
 
         public string Send(HttpMethod method, string url, HttpContent content = null)
@@ -132,7 +130,7 @@ namespace DesktopConnect.API
 
                     return responseContent;
                 }
-                catch (JsonSerializationException jsonex)
+                catch (JsonSerializationException)
                 {
                     return responseContent;
                 }
@@ -158,12 +156,10 @@ namespace DesktopConnect.API
                     client.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
                     request.Headers.Add(AUTHORIZATIONHEADER, AUTHORIZATIONHEADERFORMAT + account.Token);
 
-                    var content = new ProgressableStreamContent(multiForm, 4096, (sent, total) =>
+                    request.Content = new ProgressableStreamContent(multiForm, 4096, (sent, total) =>
                     {
                         ReportProgress(sent, total, started, progress);
                     });
-
-                    request.Content = content;
 
                     var response = await client.SendAsync(request, cancellationToken);
 
@@ -197,7 +193,7 @@ namespace DesktopConnect.API
                             return responseContent;
                         }
                     }
-                    catch (JsonSerializationException jsonex)
+                    catch (JsonSerializationException)
                     {
                         return responseContent;
                     }
@@ -282,7 +278,7 @@ namespace DesktopConnect.API
             var timeSoFar = DateTime.Now - started;
             // Nothing sent yet gives no rate to estimate from; an empty transfer is done at once.
             var estimate = bytesSoFar > 0 ? TimeSpan.FromSeconds((totalBytes - bytesSoFar) / (bytesSoFar / timeSoFar.TotalSeconds)) : TimeSpan.Zero;
-            progress.Report(new TransferProgress() { Percentage = totalBytes > 0 ? (float)bytesSoFar / (float)totalBytes : 1, TotalBytes = totalBytes, EstimatedTimeRemaining = estimate });
+            progress.Report(new TransferProgress() { Percentage = totalBytes > 0 ? (float)bytesSoFar / totalBytes : 1, TotalBytes = totalBytes, EstimatedTimeRemaining = estimate });
         }
     }
 }

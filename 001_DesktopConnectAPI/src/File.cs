@@ -24,8 +24,7 @@ namespace DesktopConnect.API
         {
             get
             {
-                var baseUrl = BaseAddress + "/file";
-                return baseUrl;
+                return BaseAddress + "/file";
             }
         }
 

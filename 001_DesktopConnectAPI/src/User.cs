@@ -20,8 +20,7 @@ namespace DesktopConnect.API
         {
             get
             {
-                var baseUrl = BaseAddress + "/user";
-                return baseUrl;
+                return BaseAddress + "/user";
             }
         }
 
