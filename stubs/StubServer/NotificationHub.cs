@@ -42,7 +42,7 @@ namespace DesktopConnect.StubServer
             // The client subscribes only after connectUser returns, so the unread ones follow shortly.
             var connectionId = Context.ConnectionId;
             var unread = Store.Instance.NotificationsOf(userId).Where(n => !n.read).Select(Api.Payload).ToList();
-            var later = Task.Delay(1000).ContinueWith(t => Connections.Client(connectionId).notificationsReceived(unread));
+            _ = Task.Delay(1000).ContinueWith(t => Connections.Client(connectionId).notificationsReceived(unread));
         }
 
         public void DocumentDownloadComplete(DocumentDownloadPayload payload, long userId)
