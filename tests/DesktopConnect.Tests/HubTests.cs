@@ -32,7 +32,6 @@ namespace DesktopConnect.Tests
 
         public void Dispose()
         {
-            connection.ShouldReconnect = false;
             connection.Stop();
         }
 
